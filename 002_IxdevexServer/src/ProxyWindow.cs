@@ -73,7 +73,7 @@ namespace Ixdevex.Server {
     
     public void SplitPane(string originalPaneName, string replacementPaneName,
 			  string emptyPaneName, PaneType emptyPaneType) {
-      Message message = new Message(MessageType.WindowSplitUnnamedPane);
+      Message message = new Message(MessageType.WindowSplitNamedPane);
       message.Append(windowNumber);
       message.Append(originalPaneName);
       message.Append(replacementPaneName);
