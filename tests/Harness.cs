@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using Xunit;
 
@@ -52,10 +54,17 @@ namespace Ixdevex.Tests {
 		// Starts a server as the Service does: Ixdevex.Server.exe in a domain of its own.
 		internal static AppDomain StartServer(string serviceName, CrossAppDomainDelegate settings = null) {
 			AppDomain domain = NewDomain("Ixdevex." + serviceName);
-			if (settings != null)
-				domain.DoCallBack(settings);
+			domain.DoCallBack(settings ?? ShortTimeouts);
 			domain.ExecuteAssembly(Path.Combine(Bin, "Ixdevex.Server.exe"), new[] { serviceName });
+			Reach("http://localhost:18765/" + serviceName.Replace('.', '/') + "/");
 			return domain;
+		}
+
+		// A session without a callback holds a stopping server up: it waits for each one's reply.
+		private static void ShortTimeouts() {
+			Settings.ServerStandardTimeout = 2000;
+			Settings.ServerSessionActivityTimeout = 4000;
+			Settings.ServerStopDelay = 200;
 		}
 
 		// Posts a message with the session number in its header; returns the reply.
@@ -74,8 +83,64 @@ namespace Ixdevex.Tests {
 				return Message.Read(stream);
 		}
 
+		// The database file as a client reads it.
+		internal static List<Persistent> Stored() {
+			Message message;
+			using (Stream stream = File.OpenRead(Path.Combine(Folder, "Tests.ixdb")))
+				message = Message.Read(stream);
+			List<Persistent> stored = new List<Persistent>();
+			while (message.HasAvailable)
+				stored.Add(message.ReadObject(false, null, null));
+			return stored;
+		}
+
+		// Asks for a session for a package of environment System.
+		internal static Message StartSession(string uri, string packageName) {
+			List<Persistent> stored = Stored();
+			Message start = new Message(MessageType.StartSession);
+			start.AppendIClassified(stored.OfType<Package>().First(p => p.Name == packageName));
+			start.AppendIClassified(stored.OfType<Environment>().First(e => e.Name == "System"));
+			return Post(uri, start);
+		}
+
+		internal static int OpenSession(string uri, string packageName) {
+			Message reply = StartSession(uri, packageName);
+			Assert.Equal(MessageType.UpdatePropagations, reply.MessageType);
+			return reply.ReadInt32();
+		}
+
+		// The returned value of an operation's reply, after its execution result.
+		internal static object Returned(Message reply) {
+			Assert.Equal(MessageType.Logged, reply.MessageType);
+			bool isException = reply.ReadBoolean();
+			Assert.False(isException, reply.ReadString());
+			reply.ReadString();
+			return reply.ReadVariant();
+		}
+
+		internal static Message Operate(string uri, int session, string operation, object argument, bool synchronous = true) {
+			Message message = new Message(MessageType.OpenContext) { Synchronous = synchronous };
+			message.Append(operation);
+			message.AppendIClassified(null);
+			message.AppendVariant(argument);
+			return Post(uri, message, session);
+		}
+
 		internal static Message Ping(string uri) {
 			return Post(uri, new Message(MessageType.Null));
+		}
+
+		// Pings until the server listens.
+		internal static Message Reach(string uri) {
+			for (int tries = 0; ; tries++) {
+				try {
+					return Ping(uri);
+				} catch (WebException) {
+					if (tries == 50)
+						throw;
+					System.Threading.Thread.Sleep(200);
+				}
+			}
 		}
 	}
 }

@@ -27,7 +27,7 @@ namespace Ixdevex.Tests {
 			File.Delete(log);
 			foreach (string name in new[] { "", "SystemIxdevex", "Nowhere.Ixdevex", "System.Nothing" }) {
 				try {
-					Harness.StartServer(name);
+					Harness.NewDomain("Ixdevex." + name).ExecuteAssembly(Path.Combine(Harness.Bin, "Ixdevex.Server.exe"), new[] { name });
 				} catch (Exception) {
 					// the failed server unloads its own domain
 				}
@@ -43,15 +43,7 @@ namespace Ixdevex.Tests {
 			Harness.NewDatabase();
 			PService service = new PService();
 			service.StartService(new[] { "System.Ixdevex" });
-			Message reply = null;
-			for (int tries = 0; reply == null && tries < 50; tries++) {
-				try {
-					reply = Harness.Ping(Harness.IxdevexUri);
-				} catch (WebException) {
-					System.Threading.Thread.Sleep(200);
-				}
-			}
-			Assert.Equal(MessageType.Logged, reply.MessageType);
+			Assert.Equal(MessageType.Logged, Harness.Reach(Harness.IxdevexUri).MessageType);
 			service.StopService();
 			Assert.Throws<WebException>(() => Harness.Ping(Harness.IxdevexUri));
 		}
