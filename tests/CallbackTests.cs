@@ -132,7 +132,7 @@ namespace Ixdevex.Tests {
 		}
 
 		[Fact]
-		public void StoppingTellsSessionsAndClosesTheConnection() {
+		public async Task StoppingTellsSessionsAndClosesTheConnection() {
 			Harness.NewDatabase();
 			AppDomain server = Harness.StartServer("System.Tests");
 			int session = Harness.OpenSession(Harness.TestsUri, "Tests");
@@ -144,7 +144,7 @@ namespace Ixdevex.Tests {
 			});
 			Thread.Sleep(500);
 			AppDomain.Unload(server);
-			Message request = callback.Result;
+			Message request = await callback;
 			Assert.Equal(MessageType.Exit, request.MessageType);
 			Assert.StartsWith("The server is stopping.", request.ReadString());
 			Assert.Throws<System.Net.WebException>(() => Harness.Ping(Harness.TestsUri));

@@ -87,7 +87,7 @@ namespace Ixdevex.Tests {
 		}
 
 		[Fact]
-		public void PackageSessionRunsItsControllerAndOperations() {
+		public async Task PackageSessionRunsItsControllerAndOperations() {
 			Harness.NewDatabase();
 			server = Harness.StartServer("System.Tests");
 			int session = Harness.OpenSession(Harness.TestsUri, "Tests");
@@ -98,7 +98,7 @@ namespace Ixdevex.Tests {
 
 			Task<Message> callback = Task.Run(() => Harness.Post(Harness.TestsUri, new Message(MessageType.RecordClientCallback), session));
 			Assert.Equal(MessageType.RunningProcess, Harness.Operate(Harness.TestsUri, session, "Greet", "later", false).MessageType);
-			Assert.Equal("Hello later", Harness.Returned(callback.Result));
+			Assert.Equal("Hello later", Harness.Returned(await callback));
 
 			Assert.Equal(MessageType.Logged, Harness.Post(Harness.TestsUri, new Message(MessageType.OpenContextExit), session).MessageType);
 			Assert.Equal(MessageType.Error, Harness.Operate(Harness.TestsUri, session, "Greet", "again").MessageType);

@@ -14,7 +14,7 @@ namespace Ixdevex.UI.Desktop {
 		}
 
 		public override void ReportError(string simpleMessage, string detailMessage) {
-			MessageBox.Show(detailMessage, simpleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			MessageBox.Show(simpleMessage + "\n\n" + detailMessage, simpleMessage, MessageBoxButtons.OK, MessageBoxIcon.Error);
 		}
 
 		public override void Exit(string exitText) {
