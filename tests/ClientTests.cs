@@ -13,9 +13,13 @@ namespace Ixdevex.Tests {
 			AppDomain.Unload(server);
 		}
 
-		private int StartIxdevex() {
+		private void Start(string serviceName) {
 			Harness.NewDatabase();
-			server = Harness.StartServer("System.Ixdevex");
+			server = Harness.StartServer(serviceName);
+		}
+
+		private int StartIxdevex() {
+			Start("System.Ixdevex");
 			return Harness.OpenSession(Harness.IxdevexUri, "Ixdevex");
 		}
 
@@ -32,8 +36,7 @@ namespace Ixdevex.Tests {
 
 		[Fact]
 		public void IxdevexSessionHoldsEnvironmentDomainAndInternet() {
-			Harness.NewDatabase();
-			server = Harness.StartServer("System.Ixdevex");
+			Start("System.Ixdevex");
 			Message reply = Harness.StartSession(Harness.IxdevexUri, "Ixdevex");
 			Assert.Equal(MessageType.UpdatePropagations, reply.MessageType);
 			int session = reply.ReadInt32();
@@ -48,7 +51,7 @@ namespace Ixdevex.Tests {
 		public void RetrievalsAnswerTheObjectsAsked() {
 			int session = StartIxdevex();
 			Domain domain = Harness.Stored().OfType<Domain>().Single();
-			Assert.Equal(Harness.Port, ((Domain) Ask(MessageType.ObjectRetrieval, session, domain).ReadObject(false, null, null)).Internet.ObjectNumber == 0 ? 0 : Harness.Port);
+			Assert.Equal(domain.Internet.ObjectNumber, ((Domain) Ask(MessageType.ObjectRetrieval, session, domain).ReadObject(false, null, null)).Internet.ObjectNumber);
 			Package ixdevex = (Package) Ask(MessageType.RetrieveAssociation, session, domain, "IxdevexPackage").ReadObject(false, null, null);
 			Assert.Equal("Ixdevex", ixdevex.Name);
 			Message members = Ask(MessageType.RetrieveMembers, session, domain.Environments);
@@ -88,8 +91,7 @@ namespace Ixdevex.Tests {
 
 		[Fact]
 		public async Task PackageSessionRunsItsControllerAndOperations() {
-			Harness.NewDatabase();
-			server = Harness.StartServer("System.Tests");
+			Start("System.Tests");
 			int session = Harness.OpenSession(Harness.TestsUri, "Tests");
 			Assert.Equal("Hello you", Harness.Returned(Harness.Operate(Harness.TestsUri, session, "Greet", "you")));
 			Message failed = Harness.Operate(Harness.TestsUri, session, "Fail", null);
@@ -106,8 +108,7 @@ namespace Ixdevex.Tests {
 
 		[Fact]
 		public void RefusedSessionsAndMessagesGetErrors() {
-			Harness.NewDatabase();
-			server = Harness.StartServer("System.Tests");
+			Start("System.Tests");
 			Message reply = Harness.StartSession(Harness.TestsUri, "Ixdevex");
 			Assert.Equal(MessageType.Error, reply.MessageType);
 			Assert.Equal("This server does not service the requested package.", reply.ReadString());

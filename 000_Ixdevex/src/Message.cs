@@ -108,7 +108,7 @@ namespace Ixdevex {
 		}
 
 		public IClassified ReadIClassified() {
-			return ReadReference(CurrentDatabase, false);
+			return ReadReference(DatabaseOf(null), false);
 		}
 
 		public Reference ReadIReference() {
@@ -138,7 +138,7 @@ namespace Ixdevex {
 		}
 
 		public object ReadVariant() {
-			return ReadVariant(CurrentDatabase, false);
+			return ReadVariant(DatabaseOf(null), false);
 		}
 
 		// The object in full: its reference, then its values in its class's order; a list is its
@@ -165,8 +165,7 @@ namespace Ixdevex {
 		// database already has takes the values only when refreshing; a provisional anchor takes the
 		// number it comes back with when anchorWasProvisional says so.
 		public Persistent ReadObject(bool refreshing, Persistent anchor, bool? anchorWasProvisional, Session session = null, bool addMissing = false) {
-			DbaSession dbaSession = (session ?? DbaSession.ActiveDbaSession) as DbaSession;
-			return ReadObjectInto(refreshing, anchor, anchorWasProvisional, dbaSession == null ? null : dbaSession.Database, addMissing);
+			return ReadObjectInto(refreshing, anchor, anchorWasProvisional, DatabaseOf(session), addMissing);
 		}
 
 		internal Persistent ReadObjectInto(bool refreshing, Persistent anchor, bool? anchorWasProvisional, Database database, bool addMissing) {
@@ -174,11 +173,11 @@ namespace Ixdevex {
 			if (className == null)
 				return null;
 			int number = ReadInt32();
-			bool existed = anchor == null && number != 0 && database != null && database.Find(number) != null;
-			Persistent target = anchor ?? (Persistent) Resolve(className, number, database, addMissing);
+			IClassified existing = anchor == null && number != 0 && database != null ? database.Find(number) : null;
+			Persistent target = anchor ?? (Persistent) (existing ?? Resolve(className, number, database, addMissing));
 			if (anchor != null && anchorWasProvisional == true)
 				Number(anchor, number, database, true);
-			bool apply = refreshing || !existed;
+			bool apply = refreshing || existing == null;
 			foreach (var property in target.Class.Properties) {
 				if (!typeof(IIxdevexList).IsAssignableFrom(property.PropertyType)) {
 					object value = ReadVariant(database, addMissing);
@@ -202,8 +201,10 @@ namespace Ixdevex {
 			return target;
 		}
 
-		private static Database CurrentDatabase {
-			get { return DbaSession.ActiveDbaSession == null ? null : DbaSession.ActiveDbaSession.Database; }
+		// The session's database (null: the current session's); none without a session.
+		internal static Database DatabaseOf(Session session) {
+			DbaSession dbaSession = (session ?? DbaSession.ActiveDbaSession) as DbaSession;
+			return dbaSession == null ? null : dbaSession.Database;
 		}
 
 		private IClassified ReadReference(Database database, bool addMissing) {
@@ -259,8 +260,8 @@ namespace Ixdevex {
 		public int Number { get; private set; }
 
 		public IClassified DeReference(Session session) {
-			DbaSession dbaSession = (session ?? DbaSession.ActiveDbaSession) as DbaSession;
-			return dbaSession == null ? null : dbaSession.Database.Find(Number);
+			Database database = Message.DatabaseOf(session);
+			return database == null ? null : database.Find(Number);
 		}
 	}
 }
