@@ -48,11 +48,12 @@ namespace Ixdevex.Tests {
 		private static Message Answer(Message request) {
 			Message reply = new Message(MessageType.Logged);
 			switch (request.MessageType) {
+				// the client's own main window is 0, the server's first one 1
 				case MessageType.CreateWindow:
-					reply.Append(0);
+					reply.Append(1);
 					break;
 				case MessageType.MainWindowGet:
-					reply.Append(7);
+					reply.Append(0);
 					break;
 				case MessageType.ShowWindowModal:
 					reply.Append(1);
@@ -89,7 +90,7 @@ namespace Ixdevex.Tests {
 		}
 
 		[Theory]
-		[InlineData("Windows", "0 1 7 1")]
+		[InlineData("Windows", "1 1 0 1")]
 		[InlineData("Showing", "Edited 1 1 Answer")]
 		[InlineData("Boxes", "True True")]
 		[InlineData("Asking", "Answer a 3 3")]

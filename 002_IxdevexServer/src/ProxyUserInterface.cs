@@ -43,10 +43,9 @@ internal class ProxyUserInterface: UserInterface
     var response = Connection.Send(msg);
     Connection.CheckForError("CreateWindow", response);
     int windowNumber = response.ReadInt32();
-    // The client numbers windows sequentially, so a new window's number must equal the count of
-    // windows held here; any other number means the two sides disagree about which windows exist,
-    // and the reply is rejected before it is registered.
-    if (windowNumber != windows.Count)
+    // A new window's number must not be one held here already; one that is means the two sides
+    // disagree about which windows exist, and the reply is rejected before it is registered.
+    if (windows.ContainsKey(windowNumber))
       throw new System.InvalidOperationException("Invalid window index received");
     var result = new ProxyWindow(this, windowNumber, Session);
     windows[windowNumber] = result;
