@@ -42,7 +42,7 @@ namespace Ixdevex.Tests {
 		public void ServiceRunsServersInTheirOwnDomainsUntilStopped() {
 			Harness.NewDatabase();
 			PService service = new PService();
-			service.StartService(new[] { "System.Ixdevex" });
+			service.StartService(new[] { "Nowhere.Ixdevex", "System.Ixdevex" });
 			Assert.Equal(MessageType.Logged, Harness.Reach(Harness.IxdevexUri).MessageType);
 			service.StopService();
 			Assert.Throws<WebException>(() => Harness.Ping(Harness.IxdevexUri));

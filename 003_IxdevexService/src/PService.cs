@@ -68,12 +68,22 @@ namespace Ixdevex.Service
 		void StartServer (object arg)
 		{
 			var serviceName = (string)arg;
-			var domain = AppDomain.CreateDomain("Ixdevex." + serviceName);
 			lock(runningServers)
 			{
-				// A duplicate name makes Add throw on that thread, and that server never runs.
+				// A duplicate name starts no second server.
+				if(runningServers.ContainsKey(serviceName))
+					return;
+				var domain = AppDomain.CreateDomain("Ixdevex." + serviceName);
 				runningServers.Add(serviceName, domain);
-				domain.ExecuteAssembly(serverExecutableFile, new string[]{serviceName});
+				try
+				{
+					domain.ExecuteAssembly(serverExecutableFile, new string[]{serviceName});
+				}
+				catch(AppDomainUnloadedException)
+				{
+					// A server that fails to start has unloaded its own domain.
+					runningServers.Remove(serviceName);
+				}
 			}
 		}
 
