@@ -95,11 +95,11 @@ namespace Ixdevex.Service
 			lock(runningServers)
 			{
 				foreach(var kv in runningServers)
-					if(kv.Key != systemEnvironmentName)
+					if(kv.Key.Split('.')[0] != systemEnvironmentName)
 						AppDomain.Unload(kv.Value);
 				
 				foreach(var kv in runningServers)
-					if(kv.Key == systemEnvironmentName)
+					if(kv.Key.Split('.')[0] == systemEnvironmentName)
 						AppDomain.Unload(kv.Value);
 			}
         }
