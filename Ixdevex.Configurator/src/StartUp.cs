@@ -1,5 +1,5 @@
 using System;
-using Ixdevex.UI;
+using System.Diagnostics;
 
 namespace Ixdevex.Configurator
 {
@@ -11,7 +11,7 @@ namespace Ixdevex.Configurator
     [STAThread]
     private static void Main(string[] args)
     {
-      Logger.LoggerLevel = TraceLevel.normal;
+      Logger.LoggerLevel = TraceLevel.Info;
       var assembly = typeof(Persistent).Assembly;
       ExecutionContext.IxdevexFolder = System.IO.Path.GetDirectoryName(assembly.Location);
       ExecutionContext.Location = ExecutionContext.Locations.genericApplication;

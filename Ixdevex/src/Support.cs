@@ -102,12 +102,6 @@ namespace Ixdevex {
 	}
 }
 
-namespace Ixdevex.UI {
-	public static class TraceLevel {
-		public const System.Diagnostics.TraceLevel normal = System.Diagnostics.TraceLevel.Info;
-	}
-}
-
 namespace Ixdevex.Util {
 	public class Sync {
 		private readonly ManualResetEvent signal = new ManualResetEvent(false);
