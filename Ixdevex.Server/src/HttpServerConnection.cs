@@ -44,8 +44,7 @@ namespace Ixdevex.Server {
 		private string GetShortName(string prefix) {
 			int lastSlash = prefix.LastIndexOf("/", prefix.Length - 2);
 			int prevSlash = prefix.LastIndexOf("/", lastSlash - 1);
-			string famName = prefix.Substring(prevSlash + 1, 4) + "_" + prefix.Substring(lastSlash + 1, 4) + "_";
-			return famName;
+			return prefix.Substring(prevSlash + 1, 4) + "_" + prefix.Substring(lastSlash + 1, 4) + "_";
 		}
 
 		// Loop around, reading one message at a time, handling it and starting to listen for the
@@ -70,8 +69,7 @@ namespace Ixdevex.Server {
 							if (State == ConnectionState.Shutdown) {
 								break;
 							}
-							bool rde = (ex.ErrorCode == ConnectionInvalid);
-							if (rde)
+							if (ex.ErrorCode == ConnectionInvalid)
 								Logger.LogVerbose("Server Request Aborted.");
 							else
 								throw;
@@ -158,16 +156,13 @@ namespace Ixdevex.Server {
 				// we won't send any reply til later
 				return;  
 			}
-			bool isResponse = message.IsResponse;
-			int requestNumber = message.RequestNumber;
-			bool syncro = message.Synchronous;
 			bool reply = (session == null); // startSession special case
 			Message responseMessage = null;
 			bool postPone = false;
-			if (isResponse) {
+			if (message.IsResponse) {
 				ReceiveResponse(message);
 			} else {
-				if (reply || syncro) {
+				if (reply || message.Synchronous) {
 					responseMessage = Receive(message);
 					responseMessage.IsResponse = true;
 				} else
