@@ -32,8 +32,7 @@ namespace Ixdevex.Configurator
 
         // Runs only after a session exists; the settings are read for the chosen database, or for
         // null when no argument is given.
-        var params2 = ConnectParameterSet.CreateFromRegistry(databaseName);
-        params2.SaveToRegistry(true);
+        ConnectParameterSet.CreateFromRegistry(databaseName).SaveToRegistry(true);
       }
       catch (OperationCanceledException)
       {

@@ -59,8 +59,7 @@ internal class ProxyUserInterface: UserInterface
 
   public override void ShowWindow(IPWindow window, string title) {
     var msg = new Message(MessageType.ShowWindow);
-    int windowNumber = WindowNumber(window);
-    msg.Append(windowNumber);
+    msg.Append(WindowNumber(window));
     msg.Append(title);
     var response = Connection.Send(msg);
     Connection.CheckForError("ShowWindow", response);
@@ -68,20 +67,17 @@ internal class ProxyUserInterface: UserInterface
 
   public override ModalResult ShowWindowModal(IPWindow window, string title) {
     var msg = new Message(MessageType.ShowWindowModal);
-    int windowNumber = WindowNumber(window);
-    msg.Append(windowNumber);
+    msg.Append(WindowNumber(window));
     msg.Append(title);
     var response = Connection.Send(msg);
     Connection.CheckForError("ShowWindowModal", response);
     // The reply's integer code is wrapped without checking its range here.
-    ModalResult result = new ModalResult(response.ReadInt32());
-    return result;
+    return new ModalResult(response.ReadInt32());
   }
 
   public override void HideWindow(IPWindow window) {
     var msg = new Message(MessageType.HideWindow);
-    int windowNumber = WindowNumber(window);
-    msg.Append(windowNumber);
+    msg.Append(WindowNumber(window));
     var response = Connection.Send(msg);
     Connection.CheckForError("HideWindow", response);
   }

@@ -131,8 +131,7 @@ namespace Ixdevex.Server {
 		  message.Append(windowNumber);
 		  Message response = connection.Send(message);
 		  connection.CheckForError("WindowWorkspaceGet", response);
-		  Workspace workspace = (Workspace) TreeDeserialiser.Deserialise(response);
-		  return workspace;
+		  return (Workspace) TreeDeserialiser.Deserialise(response);
 	  }
       set {
 		  Message message = new Message(MessageType.WindowWorkspaceSet);

@@ -19,7 +19,7 @@ namespace Ixdevex.Server {
 		// The Main method is the real entry point of the server, so
 		// that is where Main begins execution.  
 		public static void Main(string[] args) {
-			string serviceName = args.Length > 0 ? args[0].ToString() : String.Empty;
+			string serviceName = args.Length > 0 ? args[0] : String.Empty;
 			try {
 				ExecutionContext.Location = ExecutionContext.Locations.Server;
 				Logger.LoggerLevel = System.Diagnostics.TraceLevel.Verbose;
