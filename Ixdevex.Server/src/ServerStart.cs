@@ -250,9 +250,9 @@ namespace Ixdevex.Server {
 
 		private static Message InitController(Package package, Session session) {
 			System.Reflection.MethodInfo initControllerMethod = null;
-			System.Type hasInit = package.Controller.FindType("InitialiseController");
-			if (hasInit != null)
-				initControllerMethod = hasInit.GetMethod("InitController");
+			System.Type initialiseControllerType = package.Controller.FindType("InitialiseController");
+			if (initialiseControllerType != null)
+				initControllerMethod = initialiseControllerType.GetMethod("InitController");
 			if (initControllerMethod == null)
 				return connection.ErrorMessage("No 'InitController' method could be found for the package", ErrorLocation.Server);
 			try {
